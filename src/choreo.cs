@@ -27,7 +27,7 @@ namespace SpangledSaver
             BuildCurves();
         }
 
-        static float Hash(int i, int salt)
+        public static float Hash(int i, int salt)
         {
             // 1-D hash in [0,1)
             double s = Math.Sin(i * 12.9898 + salt * 78.233) * 43758.5453;
