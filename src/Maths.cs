@@ -65,10 +65,10 @@ namespace SpangledSaver
                 sb = -1;
             }
 
+            // nearly equal rotations keep the linear blend, which is renormalised below
             float wa = 1 - t, wb = t;
             if (d < 0.9995f)
             {
-                // nearly equal rotations fall through to the linear blend, which is then renormalised
                 double th = Math.Acos(d), s = Math.Sin(th);
                 wa = (float)(Math.Sin((1 - t) * th) / s);
                 wb = (float)(Math.Sin(t * th) / s);
