@@ -358,23 +358,23 @@ namespace SpangledSaver
                 float nd = c.Len / maxR;
                 // Stars for the canton are the left 80% of the width and the upper half, with a
                 // small margin below the centre line; alternate rows elsewhere form the stripes.
-                bool right = c.X < -a + 0.80f * a && c.Y > -0.08f;
-                bool stripe = !right && ((nrows - 1 - row) % 2 == 0);
+                bool canton = c.X < -a + 0.80f * a && c.Y > -0.08f;
+                bool stripe = !canton && ((nrows - 1 - row) % 2 == 0);
                 float bt = Beat(t - c.Len * 0.6f);
                 float x = (c.X + a) / (2 * a);
                 float wv = Sin(x * 7.0 - t * 1.6 + c.Y * 1.5), wd = Cos(x * 7.0 - t * 1.6 + c.Y * 1.5);
-                float sh = right
+                float sh = canton
                     ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 2.2 + Hash(id, 12) * 40), 6) : 0;
                 // THE FLAG
                 Pose F = default(Pose);
                 F.P = c + new V3(0, 0.02f * x * wv,
-                    (stripe ? 0.10f : right ? 0.06f : 0) + 0.12f * x * wv + 0.05f * bt);
+                    (stripe ? 0.10f : canton ? 0.06f : 0) + 0.12f * x * wv + 0.05f * bt);
                 F.R = Q.Axis(new V3(0, 1, 0), -0.35f * x * wd) *
                       Q.Axis(new V3(1, 0, 0), 0.1f * Sin(t * 0.5 + id));
-                F.S = 0.105f / dens * (stripe ? 1.08f + 0.08f * bt : right ? 0.95f + 0.15f * sh : 0.95f);
-                F.Glow = stripe ? 0.45f + 0.5f * bt : right ? 0.2f + 0.9f * sh : 0.15f * bt;
+                F.S = 0.105f / dens * (stripe ? 1.08f + 0.08f * bt : canton ? 0.95f + 0.15f * sh : 0.95f);
+                F.Glow = stripe ? 0.45f + 0.5f * bt : canton ? 0.2f + 0.9f * sh : 0.15f * bt;
                 F.A = 0;
-                F.Tint = (right ? 6 : stripe ? 2 : 4) + 0.85f;
+                F.Tint = (canton ? 6 : stripe ? 2 : 4) + 0.85f;
                 // THE GALAXY — flowing individual red/white/silver rings
                 int bandOf = id % 3;
                 float rowU = (float)(id / 3) / ring;
