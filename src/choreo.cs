@@ -72,7 +72,7 @@ namespace SpangledSaver
         // upper partial, then nothing until the next key.
         public static float Beat(float t)
         {
-            float loc = Mod(t, 2.2f);
+            float loc = Mod(t, BOOM);
             // The soft partial falls halfway through the 2.2 s period, so each beat is a strong
             // pluck at 0 s and a 0.55 echo at 1.1 s.
             return Env(loc) + 0.55f * Env(loc - 1.1f);
@@ -85,13 +85,13 @@ namespace SpangledSaver
         static int PickKind(float h)
         {
             float c = 0;
-            for (int k = 0; k < 10; k++)
+            for (int k = 0; k < KINDS; k++)
             {
                 c += KWEIGHT[k];
                 if (h < c) return k;
             }
 
-            return 9;
+            return KINDS - 1;
         }
 
         void Ensure(int n)
@@ -556,7 +556,7 @@ namespace SpangledSaver
                 if (kind == 0) A[i].A = Wave(i, t);
                 else if (kind == 5) A[i].A = 0.35f + 0.65f * Sin(t * 2.6 + Hash(i, 48) * 6.28);
                 else if (kind == 4) A[i].A = Sin(t * 1.5 + Hash(i, 50) * 6.28);
-                else if (kind == 3) A[i].A = Mod((t - 0.3f * A[i].P.Len + 2.2f * (int)(Hash(i, 49) * 3)) / 6.6000004f, 1f);
+                else if (kind == 3) A[i].A = Mod((t - 0.3f * A[i].P.Len + BOOM * (int)(Hash(i, 49) * 3)) / (3 * BOOM), 1f);
                 else A[i].A = 0;
             }
         }
