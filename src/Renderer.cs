@@ -113,7 +113,7 @@ namespace SpangledSaver
             float[] pal = choreo.Palette(t);
             float T = (float)t;
 
-            // 1. sky, fireworks and skyline
+            // sky, fireworks and skyline
             gl.BindFramebuffer(FramebufferTarget.Framebuffer, fbo);
             gl.Viewport(0, 0, (uint)w, (uint)h);
             gl.Clear(ClearBufferMask.DepthBufferBit);
@@ -125,7 +125,7 @@ namespace SpangledSaver
             gl.BindVertexArray(tri);
             gl.DrawArrays(PrimitiveType.Triangles, 0, 3);
 
-            // 2. the stars, one instanced draw per kind
+            // the stars, one instanced draw per kind
             gl.Enable(EnableCap.DepthTest);
             gl.UseProgram(obj);
             Palette(obj, pal, T);
@@ -168,11 +168,11 @@ namespace SpangledSaver
                 gl.DrawElementsInstanced(PrimitiveType.Triangles, (uint)mesh.Verts, DrawElementsType.UnsignedInt, null, (uint)m);
             }
 
-            // 3. the mip chain that the bloom reads
+            // the mip chain that the bloom reads
             gl.BindTexture(TextureTarget.Texture2D, tex);
             gl.GenerateMipmap(TextureTarget.Texture2D);
 
-            // 4. bloom and grade to the window
+            // bloom and grade to the window
             gl.BindFramebuffer(FramebufferTarget.Framebuffer, 0);
             gl.Viewport(0, 0, (uint)w, (uint)h);
             gl.Disable(EnableCap.DepthTest);
