@@ -174,7 +174,6 @@ namespace SpangledSaver
 
             // bloom and grade to the window
             gl.BindFramebuffer(FramebufferTarget.Framebuffer, 0);
-            gl.Viewport(0, 0, (uint)w, (uint)h);
             gl.Disable(EnableCap.DepthTest);
             gl.UseProgram(post);
             gl.ActiveTexture(TextureUnit.Texture0);
